@@ -181,12 +181,12 @@ public sealed class HistoryPage : PageBase
         _merge.IsEnabled = picked.Count >= 2 && picked.All(i => i.Kind != Kind.Image);
         _transform.IsEnabled = one != null && one.Kind != Kind.Image;
 
-        bool openable = one != null && (one.Kind is Kind.File or Kind.Image || one.Kind == Kind.Text && one.Sub == Sub.Link);
+        bool openable = one != null && (one.Kind is Kind.Files or Kind.Image || one.Kind == Kind.Text && one.Sub == Sub.Link);
         _quick.IsEnabled = openable;
         _quick.Content = one is null ? "Open" : one.Kind switch
         {
             Kind.Image => "View full size",
-            Kind.File => "Show in folder",
+            Kind.Files => "Show in folder",
             _ when one.Sub == Sub.Link => "Open link",
             _ => "Open",
         };
@@ -240,7 +240,7 @@ public sealed class HistoryPage : PageBase
         if (picked.Count < 2) return;
         var text = picked
             .Select(i => App.Data.Content(i.Id)).Where(c => c != null)
-            .Select(c => c!.Kind == Kind.File ? string.Join("\r\n", c.Files) : c.Text.TrimEnd('\r', '\n'));
+            .Select(c => c!.Kind == Kind.Files ? string.Join("\r\n", c.Files) : c.Text.TrimEnd('\r', '\n'));
         var joined = string.Join("\r\n", text);
 
         App.Data.Add(new NewItem { Kind = Kind.Text, Sub = Classify.Of(joined), Text = joined, Hash = Hashing.OfText(joined), Size = joined.Length * 2L });
@@ -275,7 +275,7 @@ public sealed class HistoryPage : PageBase
     {
         var picked = RangeDialog.Ask(this);
         if (picked is null) return;
-        _said = "Deleted " + Fmt.Count(App.Data.DeleteRange(picked.Value.From, picked.Value.To, picked.Value.Pins), "item") + ".";
+        _said = "Deleted " + Fmt.Count(App.Data.DeleteRange(picked.Value.From, picked.Value.To, picked.Value.All), "item") + ".";
         App.Bump();
     }
 

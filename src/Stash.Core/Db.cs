@@ -190,6 +190,7 @@ public sealed class Db : IDisposable
 
         sql.Append(f.Type switch
         {
+            0 => " AND kind = 0",
             1 => " AND kind = 0 AND sub = 1",
             2 => " AND kind = 1",
             3 => " AND kind = 2",

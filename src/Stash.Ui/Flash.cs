@@ -11,8 +11,10 @@ public sealed class Flash : Window
 	private const int GwlExStyle = -20;
 	private const int WsExNoActivate = 0x08000000, WsExToolWindow = 0x80, WsExTransparent = 0x20;
 
-	private readonly TextBlock _title, _detail;
-	private readonly System.Windows.Threading.DispatcherTimer _end;
+	// Light text of its own: the card stays dark whatever the theme.
+	private readonly TextBlock _title = Kit.T("", 13.5, Kit.B(System.Windows.Media.Color.FromRgb(0xF1, 0xEE, 0xE8)), bold: true, wrap: true),
+		_detail = Kit.T("", 12.5, Kit.B(System.Windows.Media.Color.FromRgb(0xA8, 0xA0, 0x93)), wrap: true);
+	private readonly System.Windows.Threading.DispatcherTimer _end = new();
 
 	public string Last { get; private set; } = "";
 

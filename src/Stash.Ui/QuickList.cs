@@ -25,7 +25,7 @@ public sealed class QuickList : Window
     StackPanel _tabs = new() { Orientation = Orientation.Horizontal };
     ScrollViewer _tabScroll = new() { HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
     TextBlock _hint = Kit.T("", 11, Kit.Faint);
-    TextBlock _state = Kit.T("", 11.5, Kit.Watch, wt: true);
+    TextBlock _state = Kit.T("", 11.5, Kit.Watch, bold: true);
     TextBlock _empty = Kit.T("", 12.5, Kit.Faint, center: true);
 
     public nint Target => _target;
@@ -269,7 +269,7 @@ public sealed class QuickList : Window
 
     void Transform(Item item)
     {
-        if (item.Kind == Kinds.Image) return;   // an image has no text to transform
+        if (item.Kind == Kind.Image) return;   // an image has no text to transform
         _transforming = item;
         var rows = Transforms.All.Select((t, i) => new RowModel { Label = t.Item1, Number = i + 1 }).ToList();
         _list.ItemsSource = rows;
@@ -309,13 +309,13 @@ public sealed class QuickList : Window
             case Key.Return: if (Selected is { } r) Choose(r, shift); break;
             case Key.Tab: SetTab(_tab + (shift ? -1 : +1)); break;
             case Key.P when ctrl && _transforming is null:
-                if (Selected?.Item is { } p) { App.Data.SetPinned(p.Id, !p.Pinned); Keep(p.Id); }
+                if (Selected?.Item is { } p) { App.Data.SetPinned([p.Id], !p.Pinned); Keep(p.Id); }
                 break;
             case Key.Delete when (ctrl || _search.Text.Length == 0) && _transforming is null:
                 if (Selected?.Item is { } d)
                 {
                     var at = _list.SelectedIndex;
-                    App.Data.Delete(d.Id); App.Bump();
+                    App.Data.Delete([d.Id]); App.Bump();
                     if (_list.Items.Count > 0) _list.SelectedIndex = Math.Min(at, _list.Items.Count - 1);
                 }
                 break;

@@ -48,6 +48,17 @@ public sealed class Filter
 	public int Offset, Limit = 60;
 }
 
+public static class Kind
+{
+	public const int Text = 0, Image = 1, Files = 2;
+}
+
+/// <summary>What a text item reads as; 0 is plain text.</summary>
+public static class Sub
+{
+	public const int Link = 1, Colour = 2, Code = 3;
+}
+
 public static class FilterType
 {
 	public const int All = -1, Text = 0, Links = 1, Images = 2, Files = 3, Colours = 4, Code = 5;
@@ -84,20 +95,20 @@ public sealed class Hotkey
 
 public sealed class Settings
 {
-	public Hotkey PopupKey { get; set; }
-	public Hotkey PlainKey { get; set; }
-	public Hotkey QueuePasteKey { get; set; }
-	public Hotkey QueueCollectKey { get; set; }
+	public Hotkey PopupKey { get; set; } = new(0x2 | 0x4, 0x56);   // Ctrl+Shift+V
+	public Hotkey PlainKey { get; set; } = new();
+	public Hotkey QueuePasteKey { get; set; } = new();
+	public Hotkey QueueCollectKey { get; set; } = new();
 	public int KeepItems { get; set; }
 	public int KeepDays { get; set; }
 	public int MaxItemMb { get; set; }
-	public bool RecordImages { get; set; }
-	public bool RecordFiles { get; set; }
+	public bool RecordImages { get; set; } = true;
+	public bool RecordFiles { get; set; } = true;
 	public bool RestoreClipboard { get; set; }
-	public string Theme { get; set; }
-	public List<string> ExcludedApps { get; set; }
-	public bool SkipCards { get; set; }
-	public bool SkipCodes { get; set; }
-	public bool RespectCloudMarker { get; set; }
+	public string Theme { get; set; } = "system";
+	public List<string> ExcludedApps { get; set; } = [.. Privacy.DefaultExcluded];
+	public bool SkipCards { get; set; } = true;
+	public bool SkipCodes { get; set; } = true;
+	public bool RespectCloudMarker { get; set; } = true;
 	public long PausedUntil { get; set; }
 }

@@ -113,15 +113,21 @@ public static class Kit
         };
 
     public static TextBlock T(string text, double size = 13, Brush? fg = null, bool bold = false,
-        bool wrap = false)
+        bool wrap = false, bool italic = false, bool center = false)
         => new()
         {
             Text = text, FontSize = size, Foreground = fg ?? Fg,
             FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
+            FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
+            TextAlignment = center ? TextAlignment.Center : TextAlignment.Left,
             // Wrap when the text is the message itself, ellipsize when it is a label.
-            TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,
-            TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
+            // An italic or centred text is always a message.
+            TextTrimming = wrap || italic || center ? TextTrimming.None : TextTrimming.CharacterEllipsis,
+            TextWrapping = wrap || italic || center ? TextWrapping.Wrap : TextWrapping.NoWrap,
         };
+
+    /// <summary>Hands a value to a function inline: for setting up a control where it is built.</summary>
+    public static R Let<V, R>(this V value, Func<V, R> f) => f(value);
 
     public static TextBlock Note(string text) => T(text, 12, Faint, wrap: true);
 
@@ -376,6 +382,9 @@ public static class Kit
         catch { }
     }
 }
+
+/// <summary>The choices of Settings.Theme, as SettingsPage's pills number them.</summary>
+public enum Theme { System, Light, Dark }
 
 /// <summary>A pulldown-free picker: a chip that shows a popup of items when pressed.</summary>
 public sealed class Picker : Border

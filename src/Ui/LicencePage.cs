@@ -136,7 +136,7 @@ public sealed class LicencePage : PageBase
                            + "picture and every group is deleted for good. This cannot be undone, and a licence will not bring it back.", "Stash"))
             return;
         App.DeleteEverything();
-        var left = App.Data.Totals().Items;
+        var left = App.Data.Totals().Total;
         _deleteNote.Text = left == 0 ? "Everything was deleted. Nothing you copied is left on this PC."
                                      : "Some items could not be deleted.";
         _deleteNote.Foreground = left == 0 ? Good : Bad;

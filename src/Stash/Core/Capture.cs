@@ -4,6 +4,9 @@ using System.Windows.Threading;
 
 namespace Stash.Core;
 
+/// <summary>Why a copy was not recorded.</summary>
+public enum Skip { ExcludedApp, Marked, Paused, Sensitive, TooLarge }
+
 /// <summary>
 /// Watches the clipboard while the process is alive - even with the window hidden.
 /// Clipboard updates arrive as window messages, so a message-only window receives them.
