@@ -49,7 +49,7 @@ public sealed class MainWindow : Window
     public void Open(string? title = null)
     {
         var allowed = _pages.Where(p => !_licenceOnly || p is LicencePage).ToList();
-        var page = allowed.FirstOrDefault(p => p.Title == title) ?? (allowed.Contains(_shown!) ? _shown! : allowed[0]);
+        var page = allowed.FirstOrDefault(p => p.Title == title) ?? allowed.FirstOrDefault(p => p == _shown) ?? allowed[0];
 
         _scroll.Content = null;
         _area.Child = null;
