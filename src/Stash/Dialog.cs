@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Stash.Core;
 
 namespace Stash.Ui;
 
@@ -75,7 +74,7 @@ public sealed class EditDialog : Dialog
 		};
 		Body.Children.Add(Kit.Stack(8, Kit.T("Title (optional)", 12.5, Kit.Dim), _title, Kit.T("Text", 12.5, Kit.Dim), _text));
 		// Db.UpdateText keeps the text alone.
-		if (hadRich) Body.Children.Add(Kit.Note("This item was copied with formatting. Saving keeps the text only."));
+		if (hadRich) Body.Children.Add(Kit.Note("This item was copied with formatting. Saving keeps the text only.").Let(n => { n.Margin = new Thickness(0, 10, 0, 0); return n; }));
 		_text.TextChanged += (_, _) => Ok.IsEnabled = !string.IsNullOrWhiteSpace(_text.Text);
 		Ok.IsEnabled = !string.IsNullOrWhiteSpace(text);
 		Loaded += (_, _) => _text.Focus();
