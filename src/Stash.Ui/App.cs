@@ -26,6 +26,9 @@ public sealed class App : Application
     public static readonly List<long> Queue = [];
     public static bool Collecting { get; private set; }
 
+    /// <summary>What was not recorded since Stash started, by reason.</summary>
+    public static IReadOnlyDictionary<Skip, int> Skipped => _capture.Skipped;
+
     private static Capture _capture = null!;
     private static QuickList _list = null!;
     private static Flash _flash = null!;
@@ -72,10 +75,12 @@ public sealed class App : Application
         _main = new MainWindow();
         MainWindow = _main;
 
-        // The trial ends while Stash runs too, so the licence is read again now and then.
+        // The trial ends while Stash runs too, so the licence is read again now and then,
+        // and items grow older than the day limit.
         var recheck = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
         recheck.Tick += (_, _) =>
         {
+            if (Data.Purge(Cfg) > 0) Bump();
             var was = Licensing.Full;
             Licensing.Reload();
             if (Licensing.Full != was) Licensing.Set(Licensing.Status);
@@ -173,7 +178,6 @@ public sealed class App : Application
             return false;
         }
 
-        _capture.MarkOwn();
         if (!Clip.Open(_capture.Handle))
         {
             _flash.Say("The clipboard is busy", "Another app is holding it. Try again in a moment.");
@@ -201,6 +205,7 @@ public sealed class App : Application
             }
         }
         finally { Clip.Close(); }
+        _capture.MarkOwn();
         return true;
     }
 
@@ -224,8 +229,8 @@ public sealed class App : Application
         later.Tick += (_, _) =>
         {
             later.Stop();
-            _capture.MarkOwn();
             Clip.Restore(_capture.Handle, before);
+            _capture.MarkOwn();
         };
         later.Start();
     }
@@ -255,6 +260,7 @@ public sealed class App : Application
     public static void DeleteEverything()
     {
         Data.DeleteEverything();
+        _apps = Data.Apps();
         Kit.ForgetPictures();
         Queue.Clear();
         Bump();

@@ -8,7 +8,7 @@ namespace Stash.Ui;
 /// <summary>The window: a sidebar naming the pages, and the page shown beside it.</summary>
 public sealed class MainWindow : Window
 {
-    private readonly PageBase[] _pages = [new HistoryPage(), new SnippetsPage(), new SettingsPage(), new LicencePage()];
+    private readonly PageBase[] _pages = [new HistoryPage(), new SnippetsPage(), new SettingsPage(), new PrivacyPage(), new LicencePage()];
     private readonly StackPanel _side = new() { Margin = new Thickness(10, 18, 10, 10) };
     private readonly Border _area = new() { Padding = new Thickness(24, 20, 24, 20) };
     private readonly ScrollViewer _scroll = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };

@@ -125,7 +125,7 @@ public sealed class SettingsPage : PageBase
 
         Kit.SetPill(_themes, cfg.Theme switch { "light" => 1, "dark" => 2, _ => 0 });
 
-        _about.Text = "Stash " + Licensing.Version + "  ·  history in " + Paths.BaseDir
+        _about.Text = "Stash " + Licensing.Version + "  ·  history in " + Paths.BaseDir + " (" + Fmt.Size(Media.DiskBytes()) + ")"
             + (Paths.Overridden ? "  ·  test copy" : "")
             + (Native.SelfElevated ? "  ·  running as administrator" : "");
         _loaded = true;

@@ -72,8 +72,8 @@ public sealed class RangeDialog : Dialog
 
 	private void Dates(DateTime from, DateTime to)
 	{
-		_from.Text = from.ToString(Format);
-		_to.Text = to.ToString(Format);
+		_from.Text = from.ToString(Format, System.Globalization.CultureInfo.InvariantCulture);
+		_to.Text = to.ToString(Format, System.Globalization.CultureInfo.InvariantCulture);
 		Count();
 	}
 }

@@ -62,22 +62,25 @@ public sealed class Capture : IDisposable
         Log.Write(_listening ? "Recording the clipboard." : "Not recording the clipboard.");
     }
 
-    /// <summary>Call just before writing to the clipboard ourselves, so that copy is not re-recorded.</summary>
+    /// <summary>Call just after writing to the clipboard ourselves (once it is closed), so that copy is not re-recorded.</summary>
     public void MarkOwn() => _ownSequence = Clip.GetClipboardSequenceNumber();
 
-    /// <summary>Notes that a copy was not stored and why - surfaced in Diagnostics, so "why isn't this recording?" has an answer the user can see.</summary>
+    /// <summary>Notes that a copy was not stored and why - surfaced on the Privacy page, so "why isn't this recording?" has an answer the user can see.</summary>
     private void Note(Skip why)
     {
         _skipped[why] = _skipped.GetValueOrDefault(why) + 1;
-        Log.Write("Not recorded: " + why switch
-        {
-            Skip.ExcludedApp => "it came from an app on the exclusion list.",
-            Skip.Marked => "the app marked it as not to be recorded.",
-            Skip.Paused => "recording is paused.",
-            Skip.Sensitive => "it looks like a card number or a one-time code.",
-            _ => "it is larger than the limit.",
-        });
+        Log.Write("Not recorded: " + Why(why));
     }
+
+    /// <summary>A reason in words, for the log and the Privacy page.</summary>
+    public static string Why(Skip why) => why switch
+    {
+        Skip.ExcludedApp => "it came from an app on the exclusion list.",
+        Skip.Marked => "the app marked it as not to be recorded.",
+        Skip.Paused => "recording is paused.",
+        Skip.Sensitive => "it looks like a card number or a one-time code.",
+        _ => "it is larger than the limit.",
+    };
 
     /// <summary>Pausing is a timestamp, checked on every copy. Computed once, so a pause expiring mid-read cannot toggle the answer.</summary>
     public static bool Paused(Settings cfg) => cfg.PausedUntil != 0 && Fmt.NowMs < cfg.PausedUntil;
