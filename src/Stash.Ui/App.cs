@@ -155,9 +155,9 @@ public sealed class App : Application
                     _flash.Say("The paste queue is empty", "Start collecting, then copy what you want to paste.");
                     break;
                 }
+                // An item stays queued until it is copied, unless it has left the history.
                 var next = Queue[0];
-                Queue.RemoveAt(0);
-                PasteItem(next, window, false, null);
+                if (PasteItem(next, window, false, null) || Data.Get(next) == null) Queue.RemoveAt(0);
                 Bump();
                 break;
             case Hotkeys.QueueCollect:
@@ -209,22 +209,22 @@ public sealed class App : Application
         return true;
     }
 
-    /// <summary>Copies the item and presses Ctrl+V for the window that was in front.</summary>
-    public static void PasteItem(long id, nint target, bool plain, Func<string, string>? change)
+    /// <summary>Copies the item and presses Ctrl+V for the window that was in front; false when nothing was copied.</summary>
+    public static bool PasteItem(long id, nint target, bool plain, Func<string, string>? change)
     {
         var before = Cfg.RestoreClipboard ? Clip.Snapshot(_capture.Handle) : null;
-        if (!CopyItem(id, change, plain)) return;
+        if (!CopyItem(id, change, plain)) return false;
 
         // Windows keeps an ordinary program from typing into one that runs as administrator.
         if (!Native.SelfElevated && Native.Elevated(target))
         {
             _flash.Say("Press Ctrl+V to paste", "That window runs as administrator, so Stash cannot paste into it. The item is on the clipboard.", 4);
-            return;
+            return true;
         }
         Native.Focus(target);
         Native.PressPaste();
 
-        if (before == null) return;
+        if (before == null) return true;
         var later = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         later.Tick += (_, _) =>
         {
@@ -233,6 +233,7 @@ public sealed class App : Application
             _capture.MarkOwn();
         };
         later.Start();
+        return true;
     }
 
     /// <summary>A picture opens at full size, files show in their folder, a link opens.</summary>

@@ -18,6 +18,7 @@ public static class Exchange
 	public static int Export(Db db, IEnumerable<Item> items, string file)
 	{
 		var groups = db.Groups().ToDictionary(g => g.Id, g => g.Name);
+		var apps = db.Apps();
 		var model = new FileModel() { Exported = DateTime.Now.ToString("yyyy-MM-dd HH:mm") };
 		var count = 0;
 
@@ -29,7 +30,11 @@ public static class Exchange
 				var c = db.Content(item.Id);
 				if (c == null) continue;
 
-				var model2 = new ItemModel() { Title = item.Title, Pinned = item.Pinned };
+				var model2 = new ItemModel()
+				{
+					Title = item.Title, Pinned = item.Pinned, App = apps.GetValueOrDefault(item.AppId)?.Path,
+					MinutesAgo = (int)((Fmt.NowMs - item.Ts) / 60000),
+				};
 				switch (c.Kind)
 				{
 					case 1:

@@ -229,7 +229,9 @@ public class DataTests
         var group = db.AddGroup("Work");
         var rich = db.Add(Text("hello", "Greeting", "<b>hello</b>", @"{\rtf1 hello}")).Id;
         db.SetGroup([rich], group);
-        db.Add(new NewItem { Kind = Kind.Files, Text = "C:\\a.txt\nC:\\b.txt", Hash = "f:ab" });
+        var app = db.EnsureApp(@"C:\Tools\notes.exe", () => ("Notes", null));
+        var files = db.Add(new NewItem { Kind = Kind.Files, Text = "C:\\a.txt\nC:\\b.txt", Hash = "f:ab", AppId = app }).Id;
+        db.SetWhen(files, Fmt.NowMs - 2 * Hour);
         db.Add(new NewItem { Kind = Kind.Image, Image = "shot", Hash = "i:shot" });
         var file = Path.Combine(Paths.BaseDir, "export.stash.json");
 
@@ -244,6 +246,7 @@ public class DataTests
              text.GetProperty("Html").GetString(), text.GetProperty("Rtf").GetString()));
         var loose = groups[""].EnumerateArray().ToDictionary(i => i.GetProperty("Kind").GetString()!);
         Assert.Equal(["C:\\a.txt", "C:\\b.txt"], loose["files"].GetProperty("Files").EnumerateArray().Select(f => f.GetString()));
+        Assert.Equal((@"C:\Tools\notes.exe", 120), (loose["files"].GetProperty("App").GetString(), loose["files"].GetProperty("MinutesAgo").GetInt32()));
         Assert.Equal(Convert.ToBase64String(png), loose["image"].GetProperty("Png").GetString());
     }
 }

@@ -104,7 +104,8 @@ public sealed class Capture : IDisposable
         if (path == "") path = Native.PathOf(Native.ProcessOf(_front));
         // Compare the file name as well as the path: apps that launch from a downloaded
         // location don't show up in an Applications-folder pick list.
-        if (path != "" && cfg.ExcludedApps.Contains(Path.GetFileName(path), StringComparer.OrdinalIgnoreCase))
+        if (path != "" && (cfg.ExcludedApps.Contains(path, StringComparer.OrdinalIgnoreCase)
+            || cfg.ExcludedApps.Contains(Path.GetFileName(path), StringComparer.OrdinalIgnoreCase)))
         {
             Note(Skip.ExcludedApp);
             return;
@@ -193,7 +194,7 @@ public sealed class Capture : IDisposable
         {
             try
             {
-                var item = Build(text, html, rtf, files, png, dib, max);
+                var item = Build(text, html, rtf, files, png, dib);
                 if (item == null) return;
                 // App and thumbnail resolution is part of this background work, so the
                 // UI thread never runs IconExtractor against a path that doesn't exist.
@@ -207,7 +208,7 @@ public sealed class Capture : IDisposable
         }, TaskScheduler.Default);
     }
 
-    private NewItem? Build(string? text, string? html, string? rtf, string[] files, byte[]? png, byte[]? dib, long max)
+    private NewItem? Build(string? text, string? html, string? rtf, string[] files, byte[]? png, byte[]? dib)
     {
         if (text != null)
         {
@@ -244,7 +245,7 @@ public sealed class Capture : IDisposable
         if (_db.FindByHash(hash) != 0) return item;
 
         png ??= Media.Png(bmp);
-        if (png.Length > max)
+        if (png.Length > 512L << 20)
         {
             _ui.BeginInvoke(() => Note(Skip.TooLarge));
             return null;
