@@ -111,7 +111,7 @@ public sealed class Capture : IDisposable
             return;
         }
 
-        var max = cfg.MaxItemMb <= 0 ? long.MaxValue : (long)cfg.MaxItemMb * 1048576L;
+        var max = cfg.MaxItemMb <= 0 ? long.MaxValue : cfg.MaxItemMb * 1048576L;
 
         string? text = null, html = null, rtf = null;
         var files = Array.Empty<string>();
@@ -197,7 +197,7 @@ public sealed class Capture : IDisposable
                 var item = Build(text, html, rtf, files, png, dib);
                 if (item == null) return;
                 // App and thumbnail resolution is part of this background work, so the
-                // UI thread never runs IconExtractor against a path that doesn't exist.
+                // UI thread never runs Icon.ExtractAssociatedIcon against a path that doesn't exist.
                 item.AppId = _db.EnsureApp(path, () => Media.DescribeApp(path));
 
                 var (id, added) = _db.Add(item);

@@ -6,7 +6,7 @@ namespace Stash.Core;
 
 public sealed class Db : IDisposable
 {
-    private readonly SqliteConnection _c;
+    private readonly SqliteConnection _connection;
     private const string Columns = "id, kind, sub, ts, created, pinned, group_id, title, substr(text, 1, 700), size, html IS NOT NULL, rtf IS NOT NULL, app_id, image, w, h";
     private readonly object _gate = new();
 
@@ -19,8 +19,8 @@ public sealed class Db : IDisposable
             DataSource = Paths.DbFile,
             Pooling = false
         };
-        _c = new SqliteConnection(builder.ToString());
-        _c.Open();
+        _connection = new SqliteConnection(builder.ToString());
+        _connection.Open();
 
         // The database is keyed with a raw key (x'hex'), which has to be set
         // before any other statement.
@@ -40,11 +40,11 @@ public sealed class Db : IDisposable
              """);
     }
 
-    public void Dispose() => _c.Dispose();
+    public void Dispose() => _connection.Dispose();
 
     private SqliteCommand Cmd(string sql, params (string Name, object? Value)[] args)
     {
-        var c = _c.CreateCommand();
+        var c = _connection.CreateCommand();
         c.CommandText = sql;
         foreach (var (n, v) in args) c.Parameters.AddWithValue(n, v ?? DBNull.Value);
         return c;
@@ -190,12 +190,12 @@ public sealed class Db : IDisposable
 
         sql.Append(f.Type switch
         {
-            0 => " AND kind = 0",
-            1 => " AND kind = 0 AND sub = 1",
-            2 => " AND kind = 1",
-            3 => " AND kind = 2",
-            4 => " AND kind = 0 AND sub = 2",
-            5 => " AND kind = 0 AND sub = 3",
+            FilterType.Text => " AND kind = 0",
+            FilterType.Links => " AND kind = 0 AND sub = 1",
+            FilterType.Images => " AND kind = 1",
+            FilterType.Files => " AND kind = 2",
+            FilterType.Colours => " AND kind = 0 AND sub = 2",
+            FilterType.Code => " AND kind = 0 AND sub = 3",
             _ => ""
         });
 

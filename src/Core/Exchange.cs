@@ -30,28 +30,28 @@ public static class Exchange
 				var c = db.Content(item.Id);
 				if (c == null) continue;
 
-				var model2 = new ItemModel()
+				var entry = new ItemModel()
 				{
 					Title = item.Title, Pinned = item.Pinned, App = apps.GetValueOrDefault(item.AppId)?.Path,
 					MinutesAgo = (int)((Fmt.NowMs - item.Ts) / 60000),
 				};
 				switch (c.Kind)
 				{
-					case 1:
+					case Kind.Image:
 						byte[]? png = Media.LoadPng(c.Image);
 						if (png == null) continue;
-						model2.Kind = "image";
-						model2.Png = Convert.ToBase64String(png);
+						entry.Kind = "image";
+						entry.Png = Convert.ToBase64String(png);
 						break;
-					case 2:
-						model2.Kind = "files";
-						model2.Files = [.. c.Files];
+					case Kind.Files:
+						entry.Kind = "files";
+						entry.Files = [.. c.Files];
 						break;
 					default:
-						(model2.Text, model2.Html, model2.Rtf) = (c.Text, c.Html, c.Rtf);
+						(entry.Text, entry.Html, entry.Rtf) = (c.Text, c.Html, c.Rtf);
 						break;
 				}
-				group.Items.Add(model2);
+				group.Items.Add(entry);
 				count++;
 			}
 			if (group.Items.Count > 0) model.Groups.Add(group);
@@ -82,21 +82,21 @@ public static class Exchange
 				if (item.Kind == "files" && item.Files is { Count: > 0 })
 				{
 					var text = string.Join('\n', item.Files);
-					make = new() { Kind = 2, Text = text, Hash = Hashing.OfFiles([.. item.Files]), Size = text.Length * 2L };
+					make = new() { Kind = Kind.Files, Text = text, Hash = Hashing.OfFiles([.. item.Files]), Size = text.Length * 2L };
 				}
 				else if (item.Kind == "image" && item.Png != null)
 				{
 					var png = Convert.FromBase64String(item.Png);
 					var bitmap = Media.FromPng(png);
 					if (bitmap == null) continue;
-					make = new() { Kind = 1, Hash = Media.Hash(bitmap), W = bitmap.PixelWidth, H = bitmap.PixelHeight };
+					make = new() { Kind = Kind.Image, Hash = Media.Hash(bitmap), W = bitmap.PixelWidth, H = bitmap.PixelHeight };
 					if (db.FindByHash(make.Hash) == 0) (make.Image, make.Size) = Media.Save(bitmap, png);
 				}
 				else if (item.Kind == "text" && !string.IsNullOrEmpty(item.Text))
 				{
 					make = new()
 					{
-						Kind = 0, Sub = Classify.Of(item.Text), Text = item.Text,
+						Kind = Kind.Text, Sub = Classify.Of(item.Text), Text = item.Text,
 						Html = item.Html, Rtf = item.Rtf, Hash = Hashing.OfText(item.Text),
 						Size = item.Text.Length * 2L + (item.Html?.Length ?? 0) + (item.Rtf?.Length ?? 0),
 					};

@@ -17,7 +17,7 @@ public sealed class Content
 	public int Kind;
 	public string Text = "", Image = "";
 	public string? Html, Rtf;
-	public string[] Files => Kind == 2
+	public string[] Files => Kind == Core.Kind.Files
 		? Text.Split('\n', StringSplitOptions.RemoveEmptyEntries)
 		: [];
 }

@@ -30,7 +30,7 @@ public class Dialog : Window
 		cancel.IsCancel = true;   // Esc
 		Problem.Visibility = Visibility.Collapsed;
 
-		var buttons = Kit.Line_(10, Ok, cancel);
+		var buttons = Kit.Row(10, Ok, cancel);
 		buttons.HorizontalAlignment = HorizontalAlignment.Right;
 		Content = new Border { Padding = new Thickness(22, 18, 12, 18), Child = Kit.Stack(16, Body, Problem, buttons) };
 		SourceInitialized += (_, _) => Kit.TitleBar(this);

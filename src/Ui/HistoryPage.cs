@@ -20,9 +20,9 @@ public sealed class HistoryPage : PageBase
     readonly TextBlock _note, _empty;
     readonly Button _copy, _plain, _pin, _edit, _merge, _quick, _savePicture, _export, _delete;
 
-    int _type = -1;
+    int _type = FilterType.All;
     List<SourceApp> _apps = [];
-    List<Core.Group> _groups = [];
+    List<Group> _groups = [];
     string _said = "";
 
     public override string Title => "History";
@@ -57,7 +57,7 @@ public sealed class HistoryPage : PageBase
         _export = Kit.Ghost("Export…", Export);
         _delete = Kit.Danger("Delete", Delete);
 
-        var types = Kit.Pills(FilterType.Options, -1, v => { _type = v; Load(); });
+        var types = Kit.Pills(FilterType.Options, FilterType.All, v => { _type = v; Load(); });
 
         _date.SetOptions(Dates, 0);
         _date.Picked += _ => Load();
@@ -68,7 +68,7 @@ public sealed class HistoryPage : PageBase
         _search.TextChanged += (_, _) => Load();
 
         var finder = Kit.Wrap(10,
-            Kit.Line_(8, Kit.Glyph("\uE721", 13, Kit.Dim), _search), types, _app, _date);
+            Kit.Row(8, Kit.Glyph("\uE721", 13, Kit.Dim), _search), types, _app, _date);
 
         var actions = Kit.Wrap(8, _copy, _plain, _pin, _group, _edit, _merge, _transform, _quick, _savePicture, _export, _delete,
             Kit.Ghost("Delete a range…", DeleteRange), Kit.Ghost("Clear history…", Clear));
@@ -150,7 +150,7 @@ public sealed class HistoryPage : PageBase
         _list.ItemsSource = rows;
         foreach (var r in rows.Where(r => keep.Contains(r.Item.Id))) _list.SelectedItems.Add(r);
 
-        bool filtered = f.Query.Trim() != "" || f.Type != -1 || f.AppId != 0 || f.FromMs != 0 || f.ToMs != 0;
+        bool filtered = f.Query.Trim() != "" || f.Type != FilterType.All || f.AppId != 0 || f.FromMs != 0 || f.ToMs != 0;
         _empty.Text = items.Count > 0 ? ""
             : filtered ? "Nothing in the history matches."
             : "Nothing copied yet. Whatever you copy from now on appears here.";

@@ -60,7 +60,7 @@ public sealed class Hotkeys : IDisposable
 		_source.Dispose();
 	}
 
-	private IntPtr Hook(IntPtr it, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+	private IntPtr Hook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
 	{
 		int i = (int)wParam - BaseId;
 		if (msg == WmHotkey && i >= 0 && i < Count)

@@ -24,7 +24,7 @@ public sealed class ImageWindow : Window
 		FontFamily = new FontFamily("Segoe UI");
 
 		var source = Media.Load(item.Image);
-		var shown = new Image { Source = source, Stretch = Stretch.None, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+		var shown = new Image { Source = source, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
 		if (source != null) { shown.Width = source.PixelWidth / dpi.DpiScaleX; shown.Height = source.PixelHeight / dpi.DpiScaleY; }
 		shown.Stretch = Stretch.Uniform;  // bounded by the scroll viewer
 

@@ -162,7 +162,7 @@ public static class Kit
     }
 
     /// <summary>A horizontal strip of centred crumbs with gaps — for single-line text and controls.</summary>
-    public static StackPanel Line_(double gap, params object[] parts)
+    public static StackPanel Row(double gap, params object[] parts)
     {
         var s = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var p in parts)

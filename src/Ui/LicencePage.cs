@@ -62,7 +62,7 @@ public sealed class LicencePage : PageBase
             T("Stash keeps what it recorded during the trial on this PC, encrypted, and shows it again once a licence is "
               + "entered. If you would rather it were gone, delete it here. This removes every item, every stored picture "
               + "and thumbnail, and every group, for good. No licence is needed for this.", 12.5, Dim, wrap: true),
-            Line_(14, Danger("Delete all my clipboard history", DeleteAll), _deleteNote)));
+            Row(14, Danger("Delete all my clipboard history", DeleteAll), _deleteNote)));
         Content = Stack(14,
             Card(Stack(8, _state, _message, _detail), 16),
             Card(Stack(12, _keyPanel, _ownerPanel, _note), 16),

@@ -31,7 +31,7 @@ public sealed class PrivacyPage : PageBase
             Kit.Titled("Apps that are never recorded", Kit.Stack(10,
                 Kit.T("Nothing you copy in these programs is recorded. Write one program file name a line, such as keepass.exe.", 12.5, Kit.Dim, false, true),
                 _apps,
-                Kit.Line_(14, Kit.Btn("Save", SaveApps), _saved))),
+                Kit.Row(14, Kit.Btn("Save", SaveApps), _saved))),
 
             Kit.Titled("What else is not recorded", Kit.Stack(10, _cards, _codes, _cloud)),
 
@@ -39,7 +39,7 @@ public sealed class PrivacyPage : PageBase
 
             Kit.Titled("Delete everything", Kit.Stack(10,
                 Kit.T("This removes every item, including pinned items and snippets, every stored picture and thumbnail, and every group, for good.", 12.5, Kit.Dim, false, true),
-                Kit.Line_(14, Kit.Danger("Delete everything", DeleteEverything), _deleted))));
+                Kit.Row(14, Kit.Danger("Delete everything", DeleteEverything), _deleted))));
     }
 
     public override void Shown() { _saved.Text = ""; _deleted.Text = ""; Refresh(); }

@@ -152,7 +152,7 @@ public sealed class QuickList : Window
         Tabs();
         Reload();
 
-        var p = Stash.Core.Native.Anchor(target);
+        var p = Native.Anchor(target);
         var src = PresentationSource.FromVisual(this);
         var k = src?.CompositionTarget?.TransformToDevice.M11 ?? VisualTreeHelper.GetDpi(this).DpiScaleX;
         var s = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point(p.X, p.Y));
@@ -166,7 +166,7 @@ public sealed class QuickList : Window
         Top = y / k;
         _busy = true;
         Show();
-        Stash.Core.Native.Focus(new System.Windows.Interop.WindowInteropHelper(this).Handle);
+        Native.Focus(new System.Windows.Interop.WindowInteropHelper(this).Handle);
         Activate();
         _search.Focus();
         Keyboard.Focus(_search);
@@ -271,7 +271,7 @@ public sealed class QuickList : Window
     {
         if (item.Kind == Kind.Image) return;   // an image has no text to transform
         _transforming = item;
-        var rows = Transforms.All.Select((t, i) => new RowModel { Label = t.Item1, Number = i + 1 }).ToList();
+        var rows = Transforms.All.Select((t, i) => new RowModel { Label = t.Name, Number = i + 1 }).ToList();
         _list.ItemsSource = rows;
         _list.SelectedIndex = 0;
         _empty.Text = "";
@@ -355,7 +355,7 @@ public sealed class QuickList : Window
         if (_transforming is not null)
         {
             item = _transforming;
-            apply = Transforms.All[row.Number - 1].Item2;
+            apply = Transforms.All[row.Number - 1].Run;
         }
         if (item is null) return;
         _busy = true;

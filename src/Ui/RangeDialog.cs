@@ -23,8 +23,8 @@ public sealed class RangeDialog : Dialog
 		var now = DateTime.Now;
 
 		var content = Kit.Stack(12, Kit.T("Delete everything copied between two moments. Pinned items and snippets are kept unless you tick the box.", 13, Kit.Dim, false, true),
-			Kit.Line_(10, "From", _from, "to", _to),
-			Kit.Line_(16,
+			Kit.Row(10, "From", _from, "to", _to),
+			Kit.Row(16,
 				Kit.Link("Last hour", () => Dates(now.AddHours(-1), now.AddMinutes(1))),
 				Kit.Link("Today", () => Dates(now.Date, now.AddMinutes(1))),
 				Kit.Link("Yesterday", () => Dates(now.Date.AddDays(-1), now.Date)),

@@ -25,11 +25,11 @@ public sealed class RowModel
 /// </summary>
 public sealed class RowView : Grid
 {
-    public new static DataTemplate Template() =>
+    public static DataTemplate Template() =>
         new() { VisualTree = new FrameworkElementFactory(typeof(RowView)) };
 
 
-    /// <summary>Set by PopupPage. The row only asks it which app a given item came from.</summary>
+    /// <summary>Set by App. The row only asks it which app a given item came from.</summary>
     public static Func<long, SourceApp?> AppOf = _ => null;
 
 
@@ -186,8 +186,8 @@ public sealed class RowView : Grid
 
                 /// A copied colour gets its own paint, because in a clipboard tool a shape
                 /// you can see is far easier to pick out than another row of hex digits.
-                if (item.Sub == (int)Sub.Colour && Core.Classify.Colour(item.Preview) is { } colour)
-                    return Kit.Line_(9, new Border
+                if (item.Sub == Sub.Colour && Classify.Colour(item.Preview) is { } colour)
+                    return Kit.Row(9, new Border
                         {
                             Width = 18, Height = 18, CornerRadius = new CornerRadius(4),
                             Background = Kit.B(colour), BorderBrush = Kit.Line, BorderThickness = new Thickness(1),
@@ -198,12 +198,12 @@ public sealed class RowView : Grid
                 var lines = new TextBlock
                 {
                     Text = text, FontSize = 13,
-                    Foreground = (Brush)(item.Sub == (int)Sub.Link ? Kit.Accent : Kit.Fg),
+                    Foreground = item.Sub == Sub.Link ? Kit.Accent : Kit.Fg,
                     TextWrapping = TextWrapping.Wrap, TextTrimming = TextTrimming.CharacterEllipsis,
                     MaxHeight = 54, LineHeight = 18, LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
                 };
 
-                if (item.Sub == (int)Sub.Code)
+                if (item.Sub == Sub.Code)
                 {
                     lines.FontFamily = Kit.Mono;
                     lines.FontSize = 12.5;

@@ -16,8 +16,8 @@ public sealed class SettingsPage : PageBase
     public override string Title => "Settings";
 
 
-    private readonly HotkeyBox[] _keys = new HotkeyBox[4];
-    private readonly TextBlock[] _keyNotes = new TextBlock[4];
+    private readonly HotkeyBox[] _keys = new HotkeyBox[Hotkeys.Count];
+    private readonly TextBlock[] _keyNotes = new TextBlock[Hotkeys.Count];
     private readonly TextBox _items = Kit.Box(80), _days = Kit.Box(80), _mb = Kit.Box(80);
     private readonly TextBlock _saved = Kit.T("", 12.5, Kit.Good, false, true), _about = Kit.T("", 12.5, Kit.Dim, false, true);
     private readonly CheckBox _images, _files, _restore, _autostart;
@@ -28,14 +28,14 @@ public sealed class SettingsPage : PageBase
     {
         var keysPanel = new StackPanel();
 
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Hotkeys.Count; i++)
         {
             int index = i;
             _keys[i] = new HotkeyBox();
             _keyNotes[i] = Kit.T("", 12, Kit.Watch);
             _keys[i].Picked += () => SaveKey(index);
 
-            keysPanel.Children.Add(Kit.Line_(12,
+            keysPanel.Children.Add(Kit.Row(12,
                 Kit.T(Hotkeys.Names[i], 13, null).Let(t => { t.Width = 290; return t; }),
                 _keys[i], _keyNotes[i]).Let(row => { row.Margin = new Thickness(0, 0, 0, 8); return row; }));
         }
@@ -54,7 +54,7 @@ public sealed class SettingsPage : PageBase
         {
             if (_loaded) App.Save(c => c.Theme = v switch
             {
-                1 => "light", 2 => "dark", _ => "system",
+                (int)Theme.Light => "light", (int)Theme.Dark => "dark", _ => "system",
             });
         });
 
@@ -68,11 +68,11 @@ public sealed class SettingsPage : PageBase
                 Kit.T("Type to search  ·  Up and Down to move  ·  Enter pastes into the window you were in  ·  Shift+Enter pastes as plain text  ·  1 to 9 paste the first nine at once (Ctrl+1 to 9 while a search is typed)  ·  Tab and Shift+Tab move between History, Pinned and your groups  ·  / and the start of a group's name jumps to it  ·  Ctrl+T pastes with a change (trim, upper, lower or title case, no line breaks, sort, remove duplicates)  ·  Ctrl+P pins  ·  Ctrl+Q adds to the paste queue  ·  Ctrl+O opens a link, a file's folder or a picture  ·  Delete removes the item  ·  Esc closes.", 12.5, Kit.Dim, false, true))),
 
             Kit.Titled("How much to keep", Kit.Stack(10,
-                Kit.Line_(8, "Keep the last", _items, "items  (0 = no limit)"),
-                Kit.Line_(8, "Keep items for", _days, "days  (0 = for ever)"),
-                Kit.Line_(8, "Do not record anything larger than", _mb, "MB  (0 = no limit)"),
+                Kit.Row(8, "Keep the last", _items, "items  (0 = no limit)"),
+                Kit.Row(8, "Keep items for", _days, "days  (0 = for ever)"),
+                Kit.Row(8, "Do not record anything larger than", _mb, "MB  (0 = no limit)"),
                 Kit.Note("Whichever limit is reached first applies. Pinned items and snippets in groups are never removed by these limits. A picture's size is measured as it is stored."),
-                Kit.Line_(14, Kit.Btn("Save", SaveLimits), _saved),
+                Kit.Row(14, Kit.Btn("Save", SaveLimits), _saved),
                 _images, _files)),
 
             Kit.Titled("Pasting", Kit.Stack(10,
@@ -83,7 +83,7 @@ public sealed class SettingsPage : PageBase
 
             Kit.Titled("Paste queue", Kit.Stack(8,
                 Kit.T("Collect several copies, then paste them one after another in the order you copied them. Press the \"start collecting\" shortcut, copy the things you need, then press the \"paste next\" shortcut once for each.", 12.5, Kit.Dim, false, true),
-                Kit.Line_(10, Kit.Ghost("Start or stop collecting", App.ToggleCollecting), Kit.Ghost("Empty the queue", App.ClearQueue)))),
+                Kit.Row(10, Kit.Ghost("Start or stop collecting", App.ToggleCollecting), Kit.Ghost("Empty the queue", App.ClearQueue)))),
 
             Kit.Titled("Appearance", _themes),
 
@@ -106,7 +106,7 @@ public sealed class SettingsPage : PageBase
         /// off the main thread and may not be loaded on the first draw, which would show
         /// every box as empty until you opened another tab and came back.
         var hotkeys = new[] { cfg.PopupKey, cfg.PlainKey, cfg.QueuePasteKey, cfg.QueueCollectKey };
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Hotkeys.Count; i++)
         {
             /// Don't move a box out from under someone who is in the middle of pressing keys.
             if (!_keys[i].IsKeyboardFocused) _keys[i].Set(hotkeys[i]);
@@ -123,7 +123,7 @@ public sealed class SettingsPage : PageBase
         _restore.IsChecked = cfg.RestoreClipboard;
         _autostart.IsChecked = AutostartOn();
 
-        Kit.SetPill(_themes, cfg.Theme switch { "light" => 1, "dark" => 2, _ => 0 });
+        Kit.SetPill(_themes, cfg.Theme switch { "light" => (int)Theme.Light, "dark" => (int)Theme.Dark, _ => (int)Theme.System });
 
         _about.Text = "Stash " + Licensing.Version + "  ·  history in " + Paths.BaseDir + " (" + Fmt.Size(Media.DiskBytes()) + ")"
             + (Paths.Overridden ? "  ·  test copy" : "")
@@ -150,9 +150,9 @@ public sealed class SettingsPage : PageBase
         {
             switch (index)
             {
-                case 0: c.PopupKey = picked; break;
-                case 1: c.PlainKey = picked; break;
-                case 2: c.QueuePasteKey = picked; break;
+                case Hotkeys.Popup: c.PopupKey = picked; break;
+                case Hotkeys.Plain: c.PlainKey = picked; break;
+                case Hotkeys.QueuePaste: c.QueuePasteKey = picked; break;
                 default: c.QueueCollectKey = picked; break;
             }
         });

@@ -44,9 +44,9 @@ public sealed class SnippetsPage : PageBase
 
 		// Left: the groups themselves.
 		var left = new DockPanel();
-		var new_group = Kit.Ghost("New group", NewGroup); new_group.Margin = new Thickness(0, 10, 0, 0);
-		DockPanel.SetDock(new_group, Dock.Bottom);
-		left.Children.Add(new_group);
+		var newGroup = Kit.Ghost("New group", NewGroup); newGroup.Margin = new Thickness(0, 10, 0, 0);
+		DockPanel.SetDock(newGroup, Dock.Bottom);
+		left.Children.Add(newGroup);
 		left.Children.Add(new ScrollViewer { Content = _groupList, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
 
 		_list.SelectionChanged += (_, _) => Buttons();
@@ -144,8 +144,8 @@ public sealed class SnippetsPage : PageBase
 	private void Buttons()
 	{
 		var picked = Picked;
-		bool in_group = Current != null;
-		_new.IsEnabled = _rename.IsEnabled = _deleteGroup.IsEnabled = _exportGroup.IsEnabled = in_group;
+		bool inGroup = Current != null;
+		_new.IsEnabled = _rename.IsEnabled = _deleteGroup.IsEnabled = _exportGroup.IsEnabled = inGroup;
 		_edit.IsEnabled = picked.Count == 1 && picked[0].Kind == Kind.Text;
 		_copy.IsEnabled = picked.Count == 1;
 		_remove.IsEnabled = _delete.IsEnabled = picked.Count > 0;
@@ -173,7 +173,7 @@ public sealed class SnippetsPage : PageBase
 	{
 		var g = Current;
 		if (g == null) return;
-		bool with_items = false;
+		bool withItems = false;
 		if (g.Count > 0)
 		{
 			var w = Window.GetWindow(this);
@@ -183,10 +183,10 @@ public sealed class SnippetsPage : PageBase
 				"Stash", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel))
 			{
 				case MessageBoxResult.Cancel: return;
-				case MessageBoxResult.Yes: with_items = true; break;
+				case MessageBoxResult.Yes: withItems = true; break;
 			}
 		}
-		App.Data.DeleteGroup(g.Id, with_items);
+		App.Data.DeleteGroup(g.Id, withItems);
 		_group = 0;
 		App.Bump();
 	}
@@ -206,9 +206,9 @@ public sealed class SnippetsPage : PageBase
 		if (i is not { Kind: Kind.Text } || App.Data.Content(i.Id) is not { } c) return;
 		var v = EditDialog.Ask(this, "Edit snippet", i.Title, c.Text,
 			hadRich: c.Html != null || c.Rtf != null);
-		if (v is not { } out_) return;
-		if (out_.Text != c.Text) App.Data.UpdateText(i.Id, out_.Text);
-		App.Data.SetTitle(i.Id, out_.Title);
+		if (v is not { } edited) return;
+		if (edited.Text != c.Text) App.Data.UpdateText(i.Id, edited.Text);
+		App.Data.SetTitle(i.Id, edited.Title);
 		App.Bump();
 	}
 
